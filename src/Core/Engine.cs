@@ -425,7 +425,7 @@ public sealed class Engine : IDisposable
 
         // A trailing separator is added so that a sibling folder sharing the root's name as a
         // prefix does not pass the StartsWith check.
-        var root = Path.GetFullPath(Settings.BackupRoot).TrimEnd('\\') + '\\';
+        var root = Path.GetFullPath(Settings.BackupRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         foreach (var r in candidates.Where(r => !keep.Contains(r.Id)))
         {
             try

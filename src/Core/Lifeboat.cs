@@ -46,7 +46,7 @@ public sealed class Ssh : IDisposable
     public static Ssh Connect(Server s, bool acceptAny = false, int timeoutSeconds = 20)
     {
         var methods = new List<AuthenticationMethod>();
-        if (s.Auth == AuthMode.Key)
+        if (s.Auth == AuthKind.Key)
         {
             var key = Secrets.Reveal(s.KeySecret);
             // An empty secret means no key was stored.

@@ -92,10 +92,7 @@ public static class Paths
     /// takes a cancelled subscription and up to a week to produce.
     /// </summary>
     public static bool DevExpired => Env("LIFEBOAT_DEV_EXPIRED") == "1";
-    /// <summary>
-    /// This always returns null, so every caller gets its fallback.
-    /// </summary>
-    public static string? Dev(string name) => null;
+    public static string? Dev(string name) => Env("LIFEBOAT_DEV_" + name);
 
     /// <summary>
     /// CreateDirectory does nothing when the folder already exists, so this can run before every

@@ -230,7 +230,7 @@ rm /tmp/{name}
         if (CheckTarget(i.Kind, t) is { } bad) throw new InvalidOperationException(bad);
         // The "~/" is kept outside the quotes so the remote shell expands it; the rest is quoted.
         var dest = "~/" + Ssh.Quote(".lifeboat/restore/" + Path.GetFileName(file));
-        using var ssh = Ssh.Connect(s, timeoutSec: 20);
+        using var ssh = Ssh.Connect(s, timeoutSeconds: 20);
         say?.Invoke("Sending the file to the server…");
         using (var f = File.OpenRead(file))
         {

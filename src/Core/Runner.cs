@@ -115,7 +115,7 @@ public sealed class Runner
             // whatever was taken on the server is removed either way
             try
             {
-                using var tidy = Ssh.Connect(_s, insecureLimited: false, timeout: 10);
+                using var tidy = Ssh.Connect(_s, acceptAny: false, timeoutSeconds: 10);
                 tidy.Agent(["clean", _token], null, CancellationToken.None, 30);
             }
             catch (Exception ex) { Log.Write(_s.Name + ": clean after stop: " + ex.Message); }
@@ -225,7 +225,7 @@ public sealed class Runner
         // caller connects again.
         try { _ssh?.Dispose(); } catch { }
         _ssh = null;
-        _ssh = Ssh.Connect(_s, insecureLimited: false, timeout: 20);
+        _ssh = Ssh.Connect(_s, acceptAny: false, timeoutSeconds: 20);
     }
 
     private ItemResult DoItem(Item item, string incoming, string partial)
