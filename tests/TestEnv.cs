@@ -33,6 +33,7 @@ public static class TestEnv
         Auth = key ? AuthKind.Key : AuthKind.Password,
         PasswordSecret = key ? "" : Secrets.Protect(Password),
         KeySecret = key ? Secrets.Protect(File.ReadAllText(Home + "/.ssh/test_key")) : "",
+        Schedule = new Schedule { On = false },
     };
 
     /// <summary>Accepts the host key the server shows, as Test connection does once confirmed.</summary>
@@ -56,7 +57,7 @@ public static class TestEnv
     {
         NewDataDir();
         root = NewDir();
-        var engine = new Engine(new Db()) { StartDelayMs = 0 };
+        var engine = new Engine(new Db());
         engine.SetKeyring(Keyring);
         var r = root;
         engine.UpdateSettings(s => s.BackupRoot = r);

@@ -13,7 +13,9 @@ if [ -n "$need" ]; then apt-get update -qq && apt-get install -y -qq $need >/dev
 U=lbtest; PW=lbtest-Pass-1; H=/home/$U
 id $U >/dev/null 2>&1 || useradd -m -s /bin/sh $U
 echo "$U:$PW" | chpasswd
-mkdir -p $H/.ssh $H/site/css $H/private
+mkdir -p $H/.ssh $H/site/css $H/private $H/big
+rm -f $H/.lifeboat/allow
+[ -f $H/big/blob.bin ] || head -c 3000000 /dev/urandom > $H/big/blob.bin
 [ -f $H/.ssh/test_key ] || ssh-keygen -q -t ed25519 -N "" -C lbtest-key -f $H/.ssh/test_key
 cp $H/.ssh/test_key.pub $H/.ssh/authorized_keys
 echo "<h1>shop</h1>" > $H/site/index.html; echo "body{color:#333}" > $H/site/css/main.css
@@ -38,7 +40,7 @@ su postgres -c "psql -q" <<SQL
 DO \$\$ BEGIN IF NOT EXISTS (SELECT FROM pg_roles WHERE rolname = '$U') THEN CREATE ROLE $U LOGIN CREATEDB PASSWORD '$PW'; END IF; END \$\$;
 SQL
 su postgres -c "psql -qAt -c \"SELECT 1 FROM pg_database WHERE datname='shop'\"" | grep -q 1 || su postgres -c "createdb -O $U shop"
-PGPASSWORD=$PW psql -q -h localhost -U $U -d shop <<SQL
+PGOPTIONS='-c client_min_messages=warning' PGPASSWORD=$PW psql -q -h localhost -U $U -d shop <<SQL
 CREATE TABLE IF NOT EXISTS customers (id INT PRIMARY KEY, name TEXT);
 CREATE TABLE IF NOT EXISTS orders (id INT PRIMARY KEY, customer INT REFERENCES customers, total NUMERIC(8,2));
 INSERT INTO customers VALUES (1,'Ann'),(2,'Bo') ON CONFLICT DO NOTHING;
