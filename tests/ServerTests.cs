@@ -130,6 +130,7 @@ public class ServerTests
             {
                 Assert.Contains("mode agent", ssh.Agent(["hello"]).Out);
                 Assert.False(ssh.Run("id", null, null, null, default, 30).Ok);
+                Assert.Contains("not a plain name", ssh.Agent(["fetch", "x", "../../.ssh/authorized_keys", "0"]).Why);
             }
 
             s.Items = [TestEnv.Folder(TestEnv.Home + "/site"), TestEnv.Folder(TestEnv.Home + "/private")];

@@ -17,7 +17,7 @@ W="$L/work"
 
 die() { echo "ERR $*"; exit 3; }
 word() { case "$1" in ''|.*|*[!A-Za-z0-9._-]*) die "not a plain name: $1" ;; esac; }
-unb64() { printf '%s' "$1" | base64 -d 2>/dev/null || die "an argument could not be read"; }
+unb64() { printf '%s' "$1" | base64 -d 2>/dev/null; }
 has_text() { grep -q '[^[:space:]]' "$1" 2>/dev/null; }
 
 # $1 token: the run's working folder, made on first use.
@@ -55,8 +55,6 @@ pg_in() {
     [ -n "$pass" ] && printf '*:*:*:*:%s\n' "$pass" > "$PGPASSFILE"
 }
 
-mysql_tool() { command -v "$1" 2>/dev/null || command -v "$2" 2>/dev/null || die "$1 is not installed on the server"; }
-
 req="$1"; [ $# -gt 0 ] && shift
 case "$req" in
 hello)
@@ -70,7 +68,7 @@ hello)
     done
     mkdir -p "$L" 2>/dev/null
     free=$(df -Pk "$L" 2>/dev/null | awk 'NR==2 {print $4}')
-    [ -n "$free" ] && echo "free $free"
+    if [ -n "$free" ]; then echo "free $free"; fi
     ;;
 clean-old)
     rm -rf "$W" && echo "OK cleaned"
@@ -79,16 +77,16 @@ clean)
     word "$1"; rm -rf "$W/$1" && echo "OK cleaned"
     ;;
 dump-mysql)
-    work "$1"; word "$2"; db=$(unb64 "$3")
+    work "$1"; word "$2"; db=$(unb64 "$3") || die "the database name could not be read"
     case "$db" in ''|-*) die "not a database name: $db" ;; esac
-    D=$(mysql_tool mariadb-dump mysqldump)
+    D=$(command -v mariadb-dump || command -v mysqldump) || die "mysqldump is not installed on the server"
     mysql_in
     out="$w/$2.sql.gz"
     pack "$D" $myopt --single-transaction --routines --triggers --events --databases "$db"
     made "$out"
     ;;
 dump-pg)
-    work "$1"; word "$2"; db=$(unb64 "$3")
+    work "$1"; word "$2"; db=$(unb64 "$3") || die "the database name could not be read"
     case "$db" in ''|-*) die "not a database name: $db" ;; esac
     command -v pg_dump >/dev/null 2>&1 || die "pg_dump is not installed on the server"
     pg_in
@@ -97,7 +95,7 @@ dump-pg)
     made "$out"
     ;;
 tar)
-    work "$1"; word "$2"; p=$(unb64 "$3")
+    work "$1"; word "$2"; p=$(unb64 "$3") || die "the folder could not be read"
     case "$p" in /*) ;; *) die "give the folder as a full path: $p" ;; esac
     case "/$p/" in */../*|*/./*) die "the folder's path may not hold . or ..: $p" ;; esac
     p=$(printf '%s' "$p" | sed 's#//*#/#g; s#/$##'); [ -n "$p" ] || p=/
@@ -136,7 +134,7 @@ list-dbs)
     trap 'rm -rf "$w"' EXIT
     case "$1" in
     mysql)
-        M=$(mysql_tool mariadb mysql)
+        M=$(command -v mariadb || command -v mysql) || die "the mysql client is not installed on the server"
         mysql_in
         "$M" $myopt -N -B -e "SHOW DATABASES" || die "could not list the MySQL databases"
         ;;
