@@ -5,9 +5,7 @@
 set -e
 export DEBIAN_FRONTEND=noninteractive
 need=""
-for c in sshd:openssh-server mariadbd:mariadb-server pg_dump:postgresql; do
-    command -v "${c%%:*}" >/dev/null 2>&1 || [ -x "/usr/sbin/${c%%:*}" ] || need="$need ${c#*:}"
-done
+for p in openssh-server mariadb-server postgresql; do dpkg -s $p >/dev/null 2>&1 || need="$need $p"; done
 if [ -n "$need" ]; then apt-get update -qq && apt-get install -y -qq $need >/dev/null; fi
 
 U=lbtest; PW=lbtest-Pass-1; H=/home/$U
