@@ -141,3 +141,18 @@ public class RulesTests
         Assert.True(engine.Db.Runs(s.Id).Single(r => r.Stamp == "d-3").Removed);
     }
 }
+
+public class IpcTests
+{
+    [Fact]
+    public void A_later_launch_is_answered_by_the_running_copy_and_by_nobody_after_it_quits()
+    {
+        TestEnv.NewDataDir();
+        using var running = new CancellationTokenSource();
+        Ipc.Serve(c => c.Cmd + " " + string.Join(",", c.Args) + "\nshown", running.Token);
+        Assert.Equal("show --tray" + Environment.NewLine + "shown", Ipc.Ask(new Command { Cmd = "show", Args = ["--tray"] }));
+        running.Cancel();
+        Thread.Sleep(300);
+        Assert.Null(Ipc.Ask(new Command { Cmd = "show" }, 500));
+    }
+}
