@@ -22,30 +22,30 @@ public sealed class GuidedRestoreWindow : Dlg
     private Server? _server;
     private bool _busy;
 
-    public GuidedRestoreWindow(RunOnDisk r, ItemResult i, Func<(Keyring, byte[])?> key) : base(i.Kind == ItemKind.Folder ? "Put back '" + i.Name + "'" : "Put back database '" + i.Name + "'")
+    public GuidedRestoreWindow(Window owner, RunOnDisk r, ItemResult i, Func<(Keyring, byte[])?> key) : base(i.Kind == ItemKind.Folder ? "Put back '" + i.Path + "'" : "Put back database '" + i.Database + "'", 680, owner)
     {
         _r = r; _i = i; _key = key;
-        _servers = r.Store.LoadServers();
+        _servers = App.Engine.Servers();
 
-        Body.Children.Add(Kit.H("What this does", i.Kind == ItemKind.Folder
+        Body.Children.Add(H("What this does", i.Kind == ItemKind.Folder
             ? "Decrypts this backup on this PC, sends it to a server you choose, makes a folder there and unpacks into it. It never copies over a folder that is not empty. If anything goes wrong it leaves your disk unchanged."
             : "Decrypts this backup on this PC, sends it to a server you choose, and loads it as a NEW database there. The database is loaded under a temporary name and only swapped in once it has finished loading, so a failed load leaves the live database untouched."));
 
-        Body.Children.Add(Kit.H("Server"));
+        Body.Children.Add(H("Server"));
         _serverPills = new StackPanel { Orientation = Orientation.Horizontal };
         // The picker's validity check keeps the chosen index inside the server list before it is
         // used.
-        var pick = Kit.OutlineButton("Choose…", () => Picker.Show(this, "What are you putting back on?", _servers.Select((s, n) => (s.Name, n)).ToList(), n => 0 <= n && n < _servers.Count, n => { _server = _servers[n]; Refresh(); }));
-        Body.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { _serverPills, new TextBlock { Text = "   ", FontSize = Kit.SmallText }, pick } });
+        var pick = Kit.Ghost("Choose…", () => Picker.Show(this, "What are you putting back on?", _servers.Select((s, n) => (s.Name, n)).ToList(), n => 0 <= n && n < _servers.Count, n => { _server = _servers[n]; Refresh(); }));
+        Body.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { _serverPills, new TextBlock { Text = "   ", FontSize = 12.5 }, pick } });
         Body.Children.Add(new TextBlock
         {
             Text = "Before this works, Lifeboat needs three things to be true (Servers > Settings):\n    1. The confirmed identity must be this server's: that it is the same machine, reached at the address you gave. A task that restores on a DIFFERENT machine will not run here - the server must say that is what it intended, and Lifeboat shows you why. Give the address Lifeboat can see (a VPN address on its own name sees the host's LAN address and is refused).\n    2. The key for making a database must be entered - or, on a PostgreSQL server, signing in as its own postgres administrator must work.\n    3. Where folders are copied out to must be allowed; the smallest working choice are accepted on their own - other restore places must be chosen by hand. A new folder's owner and permissions are set when Lifeboat makes it, and are kept on every copy-out after that.",
-            FontSize = Kit.SmallText, Foreground = Kit.Dim, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12)
+            FontSize = 12.5, Foreground = Kit.Dim, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12)
         });
 
         var howTitle = i.Kind == ItemKind.Folder ? "Copy it out to" : "Make it as (new database)";
-        Body.Children.Add(Kit.H(howTitle, i.Kind == ItemKind.Folder ? "A path that does not exist yet on that server. It must be inside a place Lifeboat is allowed to copy out to (set it in that server's Settings)." : "A fresh database name on that server, e.g. 'wiki_restored'. It must differ from the live name '" + i.DbName + "' and must not already exist (unless replacing, below)."));
-        _target = Kit.Field(i.Kind == ItemKind.Folder ? "/srv/restores/" + i.Name : "wiki_restored");
+        Body.Children.Add(H(howTitle, i.Kind == ItemKind.Folder ? "A path that does not exist yet on that server. It must be inside a place Lifeboat is allowed to copy out to (set it in that server's Settings)." : "A fresh database name on that server, e.g. 'wiki_restored'. It must differ from the live name '" + i.Database + "' and must not already exist (unless replacing, below)."));
+        _target = Box(i.Kind == ItemKind.Folder ? "/srv/restores/" + Path.GetFileName(i.Path.TrimEnd('/')) : "wiki_restored");
         _target.TextChanged += (_, _) => Refresh();
         Body.Children.Add(_target);
 
@@ -54,24 +54,31 @@ public sealed class GuidedRestoreWindow : Dlg
         _replace.Checked += toggled; _replace.Unchecked += toggled;
         Body.Children.Add(_replace);
 
-        Body.Children.Add(Kit.H("What Lifeboat will do"));
-        Body.Children.Add(_plan = new TextBlock { FontSize = Kit.SmallText, Foreground = Kit.Bad, TextWrapping = TextWrapping.Wrap });
+        Body.Children.Add(H("What Lifeboat will do"));
+        Body.Children.Add(_plan = new TextBlock { FontSize = 12.5, Foreground = Kit.Bad, TextWrapping = TextWrapping.Wrap });
 
-        Body.Children.Add(Kit.H("Please make sure", "This touches a running server and reads its data come back. Type the words below to go ahead."));
-        Body.Children.Add(_expect = new TextBlock { FontSize = Kit.LabelText, Foreground = Kit.Fg, FontWeight = System.Windows.FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 4) });
-        Body.Children.Add(_typed = Kit.Field("type it exactly, as shown above"));
+        Body.Children.Add(H("Please make sure", "This touches a running server and reads its data come back. Type the words below to go ahead."));
+        Body.Children.Add(_expect = new TextBlock { FontSize = 13, Foreground = Kit.Fg, FontWeight = System.Windows.FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 4) });
+        Body.Children.Add(_typed = Box());
         _typed.TextChanged += (_, _) => Refresh();
-        Body.Children.Add(_progress = new TextBlock { Text = "Nothing has been restored yet.", FontSize = Kit.SmallText, Foreground = Kit.Dim, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0) });
+        Body.Children.Add(_progress = new TextBlock { Text = "Nothing has been restored yet.", FontSize = 12.5, Foreground = Kit.Dim, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0) });
 
-        _go = Kit.PrimaryButton("Restore", () => Go()); _go.IsEnabled = false;
-        Buttons.Children.Add(_go);
-        Buttons.Children.Add(Kit.OutlineButton("Close", () => Close()));
+        _go = Btn("Restore", Go, primary: true); _go.IsEnabled = false;
+        Btn("Close", Close);
 
         // A server is preselected only when the run recorded a server name that still exists in
         // the stored list. Otherwise the user must choose one.
         var def = r.ServerName == null ? null : _servers.Find(s => s.Name == r.ServerName);
         if (def != null) { _server = def; }
         Refresh();
+    }
+
+    /// <summary>A heading, with a line under it when there is more to say.</summary>
+    private static StackPanel H(string title, string? text = null)
+    {
+        var h = text == null ? Kit.Stack(0, Kit.T(title, 14, bold: true)) : Kit.Stack(4, Kit.T(title, 14, bold: true), Kit.T(text, 12.5, Kit.Dim, wrap: true));
+        h.Margin = new Thickness(0, 14, 0, 6);
+        return h;
     }
 
     /// <summary>

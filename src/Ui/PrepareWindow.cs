@@ -84,9 +84,9 @@ public sealed class PrepareWindow : Dlg
     try
     {
       // The script is piped to "sh -s" on stdin rather than passed as a command line, so its
-      // quoting and line breaks reach the server unchanged. store: false keeps this connection
-      // from saving anything about the server.
-      var r = await Task.Run(() => { using var c = Ssh.Connect(_s, store: false, timeout: 20); return c.Run("sh -s", script, timeout: 120); });
+      // quoting and line breaks reach the server unchanged. acceptAny: false means only the
+      // server's confirmed identity is let in.
+      var r = await Task.Run(() => { using var c = Ssh.Connect(_s, acceptAny: false, timeoutSeconds: 20); return c.Run("sh -s", script, null, null, default, timeoutSeconds: 120); });
       if (!r.Ok) { Say("The commands did not finish: " + r.Why); _run.IsEnabled = true; return; }
       Say("Done. Now test the backup-only key.", Kit.Good);
     }
@@ -107,9 +107,9 @@ public sealed class PrepareWindow : Dlg
     {
       var (hello, probe) = await Task.Run(() =>
       {
-        using var c = Ssh.Connect(trial, store: false, timeout: 20);
+        using var c = Ssh.Connect(trial, acceptAny: false, timeoutSeconds: 20);
         // The probe must fail for the test to pass: a key that can run "id" is not restricted.
-        return (c.Agent(["hello"]), c.Run("id", timeout: 30)); //"id" is not something the agent will run, so it is the test that refusal works
+        return (c.Agent(["hello"]), c.Run("id", null, null, null, default, timeoutSeconds: 30)); //"id" is not something the agent will run, so it is the test that refusal works
       });
       // Both conditions are required: the agent must answer in agent mode and the plain command
       // must be refused.

@@ -30,6 +30,68 @@ public sealed class ServerWindow : Dlg
     private bool _keyChanged;
     private bool _busy;
 
+    public ServerWindow(Window owner, Server? server) : base(server == null ? "Add a server" : "Server: " + server.Name, 720, owner)
+    {
+        // Work on a copy, as EditItem does, so Cancel leaves the saved server as it was.
+        _s = server == null ? new Server() : System.Text.Json.JsonSerializer.Deserialize<Server>(System.Text.Json.JsonSerializer.Serialize(server))!;
+        _name = Box(_s.Name);
+        _host = Box(_s.Host);
+        _port = Box(_s.Port.ToString(), 80);
+        _user = Box(_s.User);
+        // A stored secret shows as the placeholder, which Collect takes as "keep what is saved".
+        _password = Secret();
+        _keyPass = Secret();
+        if (Secrets.Has(_s.PasswordSecret)) _password.Password = "••••••••";
+        if (Secrets.Has(_s.KeyPassSecret)) _keyPass.Password = "••••••••";
+        _keyState = Kit.T(Secrets.Has(_s.KeySecret) ? "A key is stored with the server." : "No key yet.", 12.5, Kit.Dim, wrap: true);
+        _keyPanel = Kit.Stack(10, _keyState, Form.Row(Kit.Ghost("Load key…", LoadKey), Kit.Ghost("Paste key", PasteKey)),
+            Field("Key passphrase", _keyPass, "Only if the key has one."));
+        _passPanel = Kit.Stack(0, Field("Password", _password));
+        _hostKey = Kit.T("", 12.5, Kit.Dim, wrap: true);
+        _test = Kit.T("", 12.5, Kit.Dim, wrap: true);
+        _items = new StackPanel();
+
+        _schedOn = new CheckBox { Content = "Back up on a schedule", IsChecked = _s.Schedule.On };
+        var days = new StackPanel { Orientation = Orientation.Horizontal };
+        // Box d is DayOfWeek d, Sunday first: the bit Collect sets for it.
+        for (var d = 0; d < 7; d++)
+        {
+            _days[d] = new CheckBox { Content = ((DayOfWeek)d).ToString()[..3], IsChecked = (_s.Schedule.Days & 1 << d) != 0, Margin = new Thickness(0, 0, 14, 0) };
+            days.Children.Add(_days[d]);
+        }
+        _start = Box(Hm(_s.Schedule.Start), 70);
+        _end = Box(Hm(_s.Schedule.End), 70);
+        _catchUp = new CheckBox { Content = "If the PC was off at that time, back up when it is next on", IsChecked = _s.Schedule.CatchUp };
+        _daily = Box(_s.Keep.Daily.ToString(), 60);
+        _weekly = Box(_s.Keep.Weekly.ToString(), 60);
+        _monthly = Box(_s.Keep.Monthly.ToString(), 60);
+        _enabled = new CheckBox { Content = "Back up this server", IsChecked = _s.Enabled };
+
+        Add(
+            Kit.Row(14, [2, 3], Field("Name", _name), Field("Address", _host, "The server's name or IP address.")),
+            Kit.Row(14, [1, 3], Field("SSH port", _port), Field("User name", _user)),
+            Field("Sign in with", Kit.Pills([("A private key", 0), ("A password", 1)], _s.Auth == AuthKind.Key ? 0 : 1, SetAuth)),
+            _keyPanel, _passPanel,
+            Field("Account", Kit.Pills([("Full account", 0), ("Backup-only key", 1)], _s.Mode == AccessMode.Shell ? 0 : 1, SetMode),
+                "A backup-only key can make backups and nothing else. Prepare server sets one up."),
+            _hostKey,
+            Form.Row(Kit.Ghost("Test connection", Test), Kit.Ghost("Prepare server…", PrepareServer)),
+            _test,
+            Kit.Titled("What to back up", Kit.Stack(10, _items,
+                Form.Row(Kit.Ghost("Add MySQL…", AddMySql), Kit.Ghost("Add PostgreSQL…", AddPostgres), Kit.Ghost("Add folder…", AddFolder)))),
+            Kit.Titled("When", Kit.Stack(10, _schedOn, days,
+                Form.Row(Form.Label("Start between"), _start, Form.Label("and"), _end), _catchUp)),
+            Kit.Titled("How many to keep", Form.Row(_daily, Form.Label("daily"), _weekly, Form.Label("weekly"), _monthly, Form.Label("monthly"))),
+            _enabled);
+
+        if (server != null) Btn("Remove", Delete);
+        Btn("Cancel", Close);
+        Btn("Save", Save, primary: true);
+        ShowAuth();
+        ShowHostKey();
+        FillItems();
+    }
+
     // ---- Small parts ----
 
     /// <summary>Minutes since midnight as HH:mm.</summary>
@@ -42,7 +104,7 @@ public sealed class ServerWindow : Dlg
 
     private void ShowAuth()
     {
-        _keyPanel.Visibility = _s.Auth == AuthKind.PrivateKey ? Visibility.Visible : Visibility.Collapsed;
+        _keyPanel.Visibility = _s.Auth == AuthKind.Key ? Visibility.Visible : Visibility.Collapsed;
         _passPanel.Visibility = _s.Auth == AuthKind.Password ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -54,14 +116,14 @@ public sealed class ServerWindow : Dlg
     private void SetAuth(int v)
     {
         // Choice 0 is the private key, and any other value means password.
-        _s.Auth = v == 0 ? AuthKind.PrivateKey : AuthKind.Password;
+        _s.Auth = v == 0 ? AuthKind.Key : AuthKind.Password;
         ShowAuth();
     }
 
     private void SetMode(int v)
     {
         // Choice 0 is full access, and any other value means the agent.
-        _s.Mode = v == 0 ? AccessMode.Full : AccessMode.Agent;
+        _s.Mode = v == 0 ? AccessMode.Shell : AccessMode.Agent;
     }
 
     // ---- The key and its passphrase ----
@@ -150,7 +212,7 @@ public sealed class ServerWindow : Dlg
         if (_keyPass.Password != "••••••••") _s.KeyPassSecret = Secrets.Protect(_keyPass.Password);
         if (_password.Password != "••••••••") _s.PasswordSecret = Secrets.Protect(_password.Password);
 
-        if (_s.Auth == AuthKind.PrivateKey && !Secrets.Has(_s.KeySecret))
+        if (_s.Auth == AuthKind.Key && !Secrets.Has(_s.KeySecret))
             return "Load or paste the private key, or choose Password.";
         if (_s.Auth == AuthKind.Password && !Secrets.Has(_s.PasswordSecret))
             return "Enter the password.";
@@ -385,6 +447,34 @@ public sealed class ItemWindow : Dlg
     private readonly TextBox _db, _dbHost, _dbPort, _dbUser, _path, _excl;
     private readonly PasswordBox _dbPass;
     private readonly StackPanel _dbList;
+
+    public ItemWindow(Window owner, Item item, Server server)
+        : base(item.Kind == ItemKind.Folder ? "Folder" : item.Kind == ItemKind.MySql ? "MySQL database" : "PostgreSQL database", 580, owner)
+    {
+        _i = item;
+        _server = server;
+        _db = Box(item.Database);
+        _dbHost = Box(item.DbHost);
+        _dbPort = Box(item.DbPort > 0 ? item.DbPort.ToString() : "", 80);
+        _dbUser = Box(item.DbUser);
+        _dbPass = Secret();
+        if (Secrets.Has(item.DbPassSecret)) _dbPass.Password = "••••••••";
+        _path = Box(item.Path);
+        _excl = Form.Area(520, 80, item.Excludes);
+        _dbList = new StackPanel();
+
+        // Only the kind's own fields are shown; Take reads them all.
+        if (item.Kind == ItemKind.Folder)
+            Add(Field("Folder on the server", _path, "Its full path, e.g. /var/www."),
+                Field("Leave out", _excl, "One per line, as tar matches them, e.g. cache or *.log."));
+        else
+            Add(Field("Database", _db), Form.Row(Kit.Ghost("List databases", ListDbs)), _dbList,
+                Field("Database user", _dbUser, "Empty uses the server's own login (~/.my.cnf or the local socket)."),
+                Field("Password", _dbPass),
+                Kit.Row(14, [3, 1], Field("Database host", _dbHost, "Empty for the server itself."), Field("Port", _dbPort)));
+        Btn("Cancel", Close);
+        Btn("OK", Ok, primary: true);
+    }
 
     private void Take()
     {
