@@ -129,12 +129,13 @@ public class RulesTests
         var away = Run(-1, Path.Combine(outside, "away"));
         var newest = Run(0, Path.Combine(root, s.Slug, "newest"));
 
+        var trial = engine.Allowed;
         engine.Allowed = () => false;
         Assert.StartsWith("locked", engine.RunNow(s.Id));
         Assert.Empty(engine.ApplyRetention(s));
         Assert.True(Directory.Exists(old));
 
-        engine.Allowed = () => true;
+        engine.Allowed = trial;
         Assert.Equal(["d-3"], engine.ApplyRetention(s));
         Assert.False(Directory.Exists(old));
         Assert.True(Directory.Exists(bare) && Directory.Exists(away) && Directory.Exists(newest));

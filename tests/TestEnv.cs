@@ -52,12 +52,14 @@ public static class TestEnv
 
     public static Item Folder(string path) => new() { Kind = ItemKind.Folder, Path = path };
 
-    /// <summary>An engine on a fresh data folder and backup folder, set up as SetupWindow leaves it.</summary>
+    /// <summary>An engine on a fresh data folder and backup folder, set up as SetupWindow leaves it,
+    /// allowed to run as the app allows it: while the licence client says so (a new trial).</summary>
     public static Engine NewEngine(out string root)
     {
         NewDataDir();
         root = NewDir();
-        var engine = new Engine(new Db());
+        var licence = new Mint.Client.MintClient(Paths.LicenceDir);
+        var engine = new Engine(new Db()) { Allowed = () => licence.Load().CanRun };
         engine.SetKeyring(Keyring);
         var r = root;
         engine.UpdateSettings(s => s.BackupRoot = r);
