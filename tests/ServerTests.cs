@@ -70,7 +70,7 @@ public class ServerTests
     {
         using var engine = TestEnv.NewEngine(out var root);
         var s = TestEnv.Trusted(TestEnv.NewServer());
-        s.Items = [TestEnv.Folder("/usr/share/dotnet")];
+        s.Items = [TestEnv.Folder("/usr/share")];
         engine.SaveServer(s);
         engine.Start();
         Assert.Equal("ok", engine.RunNow(s.Id));
