@@ -86,7 +86,7 @@ public class BackupTests(BackedUp b) : IClassFixture<BackedUp>
 
         var made = Restore.Guided(b.Server, creds, i, file, new RestoreTarget { Name = name });
         Assert.True(made.Ok, made.Why);
-        Assert.Contains("restored into the database " + name, made.Out);
+        Assert.Contains("OK restored into the database " + name + (kind == ItemKind.MySql ? " (2 tables)" : ""), made.Out);
         var again = Restore.Guided(b.Server, creds, i, file, new RestoreTarget { Name = name });
         Assert.False(again.Ok);
         Assert.Contains("already exists", again.Why);

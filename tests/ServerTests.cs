@@ -101,6 +101,7 @@ public class ServerTests
         Assert.Equal(0, x.TestCutAfter);
         var log = File.ReadAllText(Path.Combine(data, "lifeboat.log"));
         Assert.Contains("download attempt 1 stopped", log);
+        Assert.DoesNotContain("download attempt 2 stopped", log);
 
         x.TestCorruptOnce = true;
         var damaged = RunWith(x, s);
@@ -130,7 +131,9 @@ public class ServerTests
             {
                 Assert.Contains("mode agent", ssh.Agent(["hello"]).Out);
                 Assert.False(ssh.Run("id", null, null, null, default, 30).Ok);
-                Assert.Contains("not a plain name", ssh.Agent(["fetch", "x", "../../.ssh/authorized_keys", "0"]).Why);
+                var fetch = ssh.Agent(["fetch", "x", "../../.ssh/authorized_keys", "0"]);
+                Assert.Contains("not a plain name", fetch.Why);
+                Assert.Equal("", fetch.Out);
             }
 
             s.Items = [TestEnv.Folder(TestEnv.Home + "/site"), TestEnv.Folder(TestEnv.Home + "/private")];
@@ -141,6 +144,24 @@ public class ServerTests
             Assert.Contains("Folder: /home/lbtest/private: /home/lbtest/private is not among the folders this key may pack", run.Message);
         }
         finally { TestEnv.Shell("rm -f ~/.lifeboat/allow"); }
+    }
+
+    [Fact]
+    public void The_agent_takes_what_comes_in_on_stdin_as_data_only()
+    {
+        TestEnv.Shell("echo kept > ~/victim; rm -f ~/smuggled");
+        // As the backup-only key's forced command runs it: no arguments, the request in
+        // SSH_ORIGINAL_COMMAND.
+        ExecResult Agent(string request, string stdin)
+        {
+            using var ssh = Ssh.Connect(TestEnv.Trusted(TestEnv.NewServer()));
+            return ssh.Run($"SSH_ORIGINAL_COMMAND='{request}' sh -c " + Ssh.Quote(Ssh.AgentScript), stdin, null, null, default, 60);
+        }
+        var login = $"{TestEnv.User}\n{TestEnv.Password}\n";
+        Assert.False(Agent("list-dbs pg", "localhost -c \\!\n\n" + login + "touch ~/smuggled\n").Ok);
+        Agent("dump-mysql t1 shop " + Ssh.B64("shop"), $"[mysqldump]\nuser={TestEnv.User}\npassword={TestEnv.Password}\nresult-file={TestEnv.Home}/victim\n");
+        Agent("clean t1", "");
+        Assert.Equal("kept\nno\n", TestEnv.Shell("cat ~/victim; [ -e ~/smuggled ] || echo no").Out);
     }
 
     [Fact]

@@ -37,19 +37,21 @@ pack() {
     [ "$rc" = "0" ] || { rm -f "$out"; die "$1 stopped with code $rc: $(tail -c 1500 "$w/err")"; }
 }
 
-# MySQL: the option file from standard input, used when it holds anything.
+# MySQL: the option file from standard input, used when it holds anything; only the [client] line
+# and its user, password, host and port lines are kept.
 mysql_in() {
-    cnf="$w/my.cnf"; cat > "$cnf"
+    cnf="$w/my.cnf"
+    awk '/^\[/ { c = ($0 == "[client]"); if (c) print; next } c && /^(user|password|host|port)=/' > "$cnf"
     myopt=""; has_text "$cnf" && myopt="--defaults-extra-file=$cnf"
 }
 
-# PostgreSQL: host, port, user and the pgpass-escaped password, one a line.
+# PostgreSQL: host, port, user and the pgpass-escaped password, one a line; the first three reach
+# the tools through the environment, as values and never as options.
 pg_in() {
     IFS= read -r host; IFS= read -r port; IFS= read -r user; IFS= read -r pass
-    A=""
-    [ -n "$host" ] && A="$A -h $host"
-    [ -n "$port" ] && A="$A -p $port"
-    [ -n "$user" ] && A="$A -U $user"
+    [ -n "$host" ] && export PGHOST="$host"
+    [ -n "$port" ] && export PGPORT="$port"
+    [ -n "$user" ] && export PGUSER="$user"
     PGPASSFILE="$w/pgpass"; export PGPASSFILE
     : > "$PGPASSFILE"
     [ -n "$pass" ] && printf '*:*:*:*:%s\n' "$pass" > "$PGPASSFILE"
@@ -91,7 +93,7 @@ dump-pg)
     command -v pg_dump >/dev/null 2>&1 || die "pg_dump is not installed on the server"
     pg_in
     out="$w/$2.sql.gz"
-    pack pg_dump $A --no-password --no-owner --no-privileges -d "$db"
+    pack pg_dump --no-password --no-owner --no-privileges -d "$db"
     made "$out"
     ;;
 tar)
@@ -123,6 +125,8 @@ tar)
     made "$out"
     ;;
 fetch)
+    # Standard output is the file's data, so the reason for a failure goes to standard error.
+    die() { echo "$*" >&2; exit 3; }
     word "$1"; word "$2"
     f="$W/$1/$2"
     [ -f "$f" ] || die "there is no file $2 for this run"
@@ -140,7 +144,7 @@ list-dbs)
         ;;
     pg)
         pg_in
-        psql $A --no-password -d postgres -At -c "SELECT datname FROM pg_database WHERE NOT datistemplate ORDER BY 1" \
+        psql --no-password -d postgres -At -c "SELECT datname FROM pg_database WHERE NOT datistemplate ORDER BY 1" \
             || die "could not list the PostgreSQL databases"
         ;;
     *) die "list-dbs takes mysql or pg" ;;

@@ -63,8 +63,8 @@ public sealed class GuidedRestoreWindow : Dlg
         _typed.TextChanged += (_, _) => Refresh();
         Body.Children.Add(_progress = new TextBlock { Text = "Nothing has been restored yet.", FontSize = 12.5, Foreground = Kit.Dim, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0) });
 
+        Btn("Cancel", Close);
         _go = Btn("Restore", Go, primary: true); _go.IsEnabled = false;
-        Btn("Close", Close);
 
         // A server is preselected only when the run recorded a server name that still exists in
         // the stored list. Otherwise the user must choose one.
@@ -90,6 +90,8 @@ public sealed class GuidedRestoreWindow : Dlg
     private void Refresh()
     {
         if (_busy) { return; }
+        _serverPills.Children.Clear();
+        if (_server != null) _serverPills.Children.Add(new RadioButton { Content = _server.Name, IsChecked = true, Style = (Style)System.Windows.Application.Current.FindResource("Pill") });
         var t = new RestoreTarget { Name = _target.Text.Trim(), Replace = _replace.IsChecked == true };
         // Reasons are checked in this order and only the first is shown: no server, then a
         // backup-only (Agent) key, then an unconfirmed host key, and only then the target itself.
@@ -156,8 +158,8 @@ public sealed class GuidedRestoreWindow : Dlg
         {
             // Cleanup failures are swallowed so they cannot hide the restore result already shown.
             try { Directory.Delete(temp, true); } catch { }
-            // _busy is never reset and the first button is relabelled "Close", so the window
-            // allows only one restore attempt.
+            // _busy is never reset and the first button, Cancel, is relabelled "Close", so the
+            // window allows only one restore attempt.
             Body.IsEnabled = true; ((ContentControl)(Button)Buttons.Children[0]).Content = "Close";
         }
     }

@@ -21,7 +21,7 @@ public sealed class ServerWindow : Dlg
     private readonly TextBox _start, _end, _daily, _weekly, _monthly;
     private readonly PasswordBox _password, _keyPass;
     private readonly TextBlock _keyState, _hostKey, _test;
-    private readonly StackPanel _keyPanel, _passPanel, _items;
+    private readonly StackPanel _keyPanel, _passPanel, _items, _authPills, _modePills;
     private readonly CheckBox _enabled, _schedOn, _catchUp;
     private readonly CheckBox[] _days = new CheckBox[7];
     // The private key's text, once one has been typed or loaded this session.
@@ -50,6 +50,8 @@ public sealed class ServerWindow : Dlg
         _hostKey = Kit.T("", 12.5, Kit.Dim, wrap: true);
         _test = Kit.T("", 12.5, Kit.Dim, wrap: true);
         _items = new StackPanel();
+        _authPills = Kit.Pills([("A private key", 0), ("A password", 1)], _s.Auth == AuthKind.Key ? 0 : 1, SetAuth);
+        _modePills = Kit.Pills([("Full account", 0), ("Backup-only key", 1)], _s.Mode == AccessMode.Shell ? 0 : 1, SetMode);
 
         _schedOn = new CheckBox { Content = "Back up on a schedule", IsChecked = _s.Schedule.On };
         var days = new StackPanel { Orientation = Orientation.Horizontal };
@@ -70,9 +72,9 @@ public sealed class ServerWindow : Dlg
         Add(
             Kit.Row(14, [2, 3], Field("Name", _name), Field("Address", _host, "The server's name or IP address.")),
             Kit.Row(14, [1, 3], Field("SSH port", _port), Field("User name", _user)),
-            Field("Sign in with", Kit.Pills([("A private key", 0), ("A password", 1)], _s.Auth == AuthKind.Key ? 0 : 1, SetAuth)),
+            Field("Sign in with", _authPills),
             _keyPanel, _passPanel,
-            Field("Account", Kit.Pills([("Full account", 0), ("Backup-only key", 1)], _s.Mode == AccessMode.Shell ? 0 : 1, SetMode),
+            Field("Account", _modePills,
                 "A backup-only key can make backups and nothing else. Prepare server sets one up."),
             _hostKey,
             Form.Row(Kit.Ghost("Test connection", Test), Kit.Ghost("Prepare server…", PrepareServer)),
@@ -409,6 +411,11 @@ public sealed class ServerWindow : Dlg
             // The choice is not saved to disk until Save is pressed, so saying
             // so here keeps the two sides telling the same story.
             _keyState.Text = "The backup-only key is stored.";
+            // The form shows what Use set, with no password or passphrase, so Save keeps only the
+            // backup-only key.
+            _password.Password = ""; _keyPass.Password = "";
+            ((RadioButton)_authPills.Children[0]).IsChecked = true;
+            ((RadioButton)_modePills.Children[1]).IsChecked = true;
             Say("This server now uses its backup-only key. Save to keep it.", Kit.Good);
         }
     }
