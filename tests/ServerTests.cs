@@ -94,7 +94,7 @@ public class ServerTests
         var data = TestEnv.NewDataDir();
         var s = TestEnv.Trusted(TestEnv.NewServer());
         s.Items = [TestEnv.Folder(TestEnv.Home + "/big")];
-        var x = new RunContext { Db = new Db(), Root = TestEnv.NewDir(), Keyring = TestEnv.Keyring, TestCutAfter = 4_000_000 };
+        var x = new RunContext { Db = new Db(), Root = TestEnv.NewDir(), Keyring = TestEnv.Keyring, TestCutAfter = 1_000_000 };
 
         var cut = RunWith(x, s);
         Assert.True(cut.Result == "ok", cut.Message);

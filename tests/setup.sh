@@ -13,7 +13,7 @@ id $U >/dev/null 2>&1 || useradd -m -s /bin/sh $U
 echo "$U:$PW" | chpasswd
 mkdir -p $H/.ssh $H/site/css $H/private $H/big
 rm -f $H/.lifeboat/allow
-[ "$(stat -c %s $H/big/blob.bin 2>/dev/null)" = 24000000 ] || head -c 24000000 /dev/urandom > $H/big/blob.bin
+[ "$(stat -c %s $H/big/blob.bin 2>/dev/null)" = 64000000 ] || head -c 64000000 /dev/urandom > $H/big/blob.bin
 [ -f $H/.ssh/test_key ] || ssh-keygen -q -t ed25519 -N "" -C lbtest-key -f $H/.ssh/test_key
 cp $H/.ssh/test_key.pub $H/.ssh/authorized_keys
 echo "<h1>shop</h1>" > $H/site/index.html; echo "body{color:#333}" > $H/site/css/main.css

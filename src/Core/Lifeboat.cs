@@ -175,10 +175,11 @@ public sealed class Ssh : IDisposable
     /// it, with progress ticks via callback; otherwise up to four million bytes of it are kept.</summary>
     public ExecResult Run(string command, string? stdin, Stream? sink, Action<long>? progress,
                           CancellationToken ct, int timeoutSeconds = 0)
-        => Run(command, input =>
+        => Run(command, stdin == null ? null : input =>
         {
-            // With no input a single newline is sent rather than nothing.
-            input.Write(Encoding.UTF8.GetBytes(string.IsNullOrEmpty(stdin) ? "\n" : stdin));
+            // An empty input is sent as a single newline rather than nothing, so that its end is
+            // sent too.
+            input.Write(Encoding.UTF8.GetBytes(stdin == "" ? "\n" : stdin));
         }, sink, progress, ct, timeoutSeconds);
 
     /// <summary>Feeds a file to the command's standard input in chunks, reporting the bytes sent.</summary>
@@ -202,7 +203,7 @@ public sealed class Ssh : IDisposable
             if (sent == 0) input.Write(Encoding.UTF8.GetBytes("\n"));
         }, null, null, ct);
 
-    private ExecResult Run(string command, Action<Stream> feed, Stream? sink, Action<long>? progress,
+    private ExecResult Run(string command, Action<Stream>? feed, Stream? sink, Action<long>? progress,
                            CancellationToken ct, int timeoutSeconds = 0)
     {
         using var cmd = _client.CreateCommand(command);
@@ -214,9 +215,16 @@ public sealed class Ssh : IDisposable
         // end of the block below, so the agent reaches the end of its input before stdout is read.
         var begun = cmd.ExecuteAsync(ct);
 
-        using (var input = cmd.CreateInputStream())
+        // Without input nothing is sent, not even its end: a quick command that reads none can end,
+        // and its channel close, first, and SSH.NET may then send the end after the close, which
+        // makes the server drop the whole connection. A command that ends before its input stream
+        // is asked for has its channel closed, so SSH.NET refuses the stream and the input is
+        // dropped.
+        if (feed != null)
         {
-            feed(input);
+            Stream input;
+            try { input = cmd.CreateInputStream(); } catch (InvalidOperationException) { input = Stream.Null; }
+            using (input) feed(input);
         }
 
         // Output and error are read by separate threads: stderr typically stays empty, so sharing
