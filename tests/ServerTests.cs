@@ -153,10 +153,7 @@ public class ServerTests
         // As the backup-only key's forced command runs it: no arguments, the request in
         // SSH_ORIGINAL_COMMAND.
         ExecResult Agent(string request, string stdin)
-        {
-            using var ssh = Ssh.Connect(TestEnv.Trusted(TestEnv.NewServer()));
-            return ssh.Run($"SSH_ORIGINAL_COMMAND='{request}' sh -c " + Ssh.Quote(Ssh.AgentScript), stdin, null, null, default, 60);
-        }
+            => TestEnv.Shell($"SSH_ORIGINAL_COMMAND='{request}' sh -c " + Ssh.Quote(Ssh.AgentScript), stdin);
         var login = $"{TestEnv.User}\n{TestEnv.Password}\n";
         Assert.False(Agent("list-dbs pg", "localhost -c \\!\n\n" + login + "touch ~/smuggled\n").Ok);
         Agent("dump-mysql t1 shop " + Ssh.B64("shop"), $"[mysqldump]\nuser={TestEnv.User}\npassword={TestEnv.Password}\nresult-file={TestEnv.Home}/victim\n");

@@ -87,9 +87,9 @@ public static class TestEnv
     }
 
     /// <summary>A command on the test server with the full account.</summary>
-    public static ExecResult Shell(string command)
+    public static ExecResult Shell(string command, string? stdin = null)
     {
         using var ssh = Ssh.Connect(Trusted(NewServer()));
-        return ssh.Run(command, null, null, null, default, 60);
+        return ssh.Run(command, stdin, null, null, default, 60);
     }
 }

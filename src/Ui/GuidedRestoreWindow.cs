@@ -91,7 +91,7 @@ public sealed class GuidedRestoreWindow : Dlg
     {
         if (_busy) { return; }
         _serverPills.Children.Clear();
-        if (_server != null) _serverPills.Children.Add(new RadioButton { Content = _server.Name, IsChecked = true, Style = (Style)System.Windows.Application.Current.FindResource("Pill") });
+        if (_server != null) _serverPills.Children.Add(Kit.Pills([(_server.Name, 0)], 0, _ => { }));
         var t = new RestoreTarget { Name = _target.Text.Trim(), Replace = _replace.IsChecked == true };
         // Reasons are checked in this order and only the first is shown: no server, then a
         // backup-only (Agent) key, then an unconfirmed host key, and only then the target itself.
