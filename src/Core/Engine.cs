@@ -221,11 +221,12 @@ public sealed class Engine : IDisposable
     {
         lock (_queued)
         {
+            // Stop only removes the id from the set; its entry stays in the collection and the
+            // worker skips it because the removal fails.
             _queued.Remove(id);
+            // Under the lock, so the worker cannot dispose the run's token source in between.
+            if (CurrentServer == id) _current?.Cancel();
         }
-        // Stop only removes the id from the set; its entry stays in the collection and the worker
-        // skips it because the removal fails.
-        if (CurrentServer == id) _current?.Cancel();
     }
 
     /// <summary>Start the worker and the clock that notices due schedules.</summary>
@@ -278,8 +279,11 @@ public sealed class Engine : IDisposable
                 }
                 finally
                 {
-                    _current.Dispose();
-                    _current = null;
+                    lock (_queued)
+                    {
+                        _current.Dispose();
+                        _current = null;
+                    }
                 }
             }
         }
@@ -462,7 +466,7 @@ public sealed class Engine : IDisposable
     public void Dispose()
     {
         _stop.Cancel();
-        _current?.Cancel();
+        lock (_queued) _current?.Cancel();
         _timer?.Dispose();
         // Waits up to 15 s for the current run to honour cancellation before the process exits.
         _worker?.Join(15000);

@@ -324,7 +324,8 @@ public sealed class Ssh : IDisposable
         // after at most about 122 s.
         var t = Task.Run(() => s.Read(buffer, 0, buffer.Length));
         var since = DateTime.UtcNow;
-        while (!t.Wait(TimeSpan.FromSeconds(2)))
+        // WaitAny, unlike Wait, does not throw when the read faults, so the branch below reports it.
+        while (Task.WaitAny([t], TimeSpan.FromSeconds(2)) < 0)
         {
             string? why = ct.IsCancellationRequested ? "stopped"
                 : !_client.IsConnected ? "The connection to the server was lost."

@@ -232,7 +232,7 @@ public sealed class Runner
     {
         var r = new ItemResult { ItemId = item.Id, Kind = item.Kind, Label = item.Label, Database = item.Database, Path = item.Path };
         var t0 = Environment.TickCount64;
-        string downloaded = "";
+        string downloaded = "", staging = "";
         try
         {
             Phase("Making on the server", item.Label);
@@ -318,7 +318,7 @@ public sealed class Runner
             Phase("Encrypting", item.Label);
             Interlocked.Exchange(ref _p.Total, size);
             var stored = Path.Combine(partial, original + Encrypted);
-            var staging = stored + ".tmp";
+            staging = stored + ".tmp";
             using (var inp = new FileStream(downloaded, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan))
             using (var dst = new FileStream(staging, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024))
             using (var hs = new HashingStream(dst))
@@ -353,8 +353,10 @@ public sealed class Runner
         }
         finally
         {
-            // This runs on success, failure and cancel alike, so no plain copy stays behind.
+            // This runs on success, failure and cancel alike, so no plain copy, and no half-written
+            // encrypted one, stays behind.
             if (downloaded != "") TryDeleteFile(downloaded);   // whatever is kept is the .lbx, and our working copy is removed
+            if (staging != "") TryDeleteFile(staging);
         }
     }
 

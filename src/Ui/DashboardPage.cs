@@ -87,8 +87,9 @@ public sealed class DashboardPage : PageBase
         _all.IsEnabled = _add.IsEnabled = !App.ReadOnly;
 
         var servers = engine.Servers();
-        // A card is kept for as long as its server is listed (rebuilt when the list changes).
-        if (servers.Count != _byId.Count || servers.Any(s => !_byId.ContainsKey(s.Id)))
+        // A card is kept for as long as its server is listed (rebuilt when the list changes, and
+        // while the area is empty, so the empty hint appears once setup is done).
+        if (servers.Count != _byId.Count || servers.Any(s => !_byId.ContainsKey(s.Id)) || _cards.Children.Count == 0)
         {
             // Rebuilding drops the old cards, so their per-card slow timers restart too.
             _byId.Clear();

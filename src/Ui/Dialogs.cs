@@ -204,18 +204,19 @@ public sealed class SetupWindow : Dlg
 
     void LookForKeyring()
     {
-        // Any failure to read or parse the keyring file is swallowed and treated as no keyring, so
-        // the setup falls back to making a new key.
+        // A keyring file that cannot be read or parsed is reported, and Next makes no new key for
+        // its folder.
         _existing = null;
+        var unread = "";
         try
         {
             var path = Path.Combine(_folder.Text.Trim(), "lifeboat-keyring.json");
             if (File.Exists(path)) _existing = Keyring.FromJson(File.ReadAllText(path));
         }
-        catch { }
-        _found.Text = _existing == null ? "" :
+        catch (Exception ex) { unread = "This folder holds a Lifeboat keyring file that cannot be read (" + ex.Message + "). Choose another folder."; }
+        _found.Text = _existing == null ? unread :
             $"This folder already holds Lifeboat backups (keyring {_existing.Id[..8]}). Enter that keyring's passphrase to carry on with it; or choose an empty folder to start afresh.";
-        _found.Visibility = _existing == null ? Visibility.Collapsed : Visibility.Visible;
+        _found.Visibility = _found.Text == "" ? Visibility.Collapsed : Visibility.Visible;
         // This runs once from the constructor before _finish is assigned, hence the null check;
         // after a key is made the label stays Finish.
         if (_made == null && _finish != null) _finish.Content = _existing == null ? "Make the key" : "Use this keyring";
@@ -250,6 +251,8 @@ public sealed class SetupWindow : Dlg
             catch (WrongKeyException ex) { Say(ex.Message + " (Forgot it? Settings > Encryption can take a recovery file once Lifeboat is set up with a new folder.)"); }
             return;
         }
+
+        if (File.Exists(Path.Combine(root, "lifeboat-keyring.json"))) { Say("The keyring file in that folder cannot be read. Choose another folder."); return; }
 
         // The same minimum of 10 is written into the passphrase hint; change both together.
         if (_pass.Password.Length < 10) { Say($"The passphrase must be at least {10} characters."); return; }

@@ -176,8 +176,8 @@ public sealed class SettingsPage : PageBase
         // The setting is saved before the keyring copy, so the copy goes to the folder now in use.
         App.Engine.UpdateSettings(s => s.BackupRoot = folder);
         App.Engine.CopyKeyringTo(folder);
-        Say("New backups go to " + folder + ".");
         Shown();
+        Say("New backups go to " + folder + ".");
     }
 
     private void ChangePassphrase()
