@@ -252,7 +252,7 @@ public sealed class SetupWindow : Dlg
             return;
         }
 
-        if (File.Exists(Path.Combine(root, "lifeboat-keyring.json"))) { Say("The keyring file in that folder cannot be read. Choose another folder."); return; }
+        if (File.Exists(Path.Combine(root, Runner.KeyringName))) { Say("The keyring file in that folder cannot be read. Choose another folder."); return; }
 
         // The same minimum of 10 is written into the passphrase hint; change both together.
         if (_pass.Password.Length < 10) { Say($"The passphrase must be at least {10} characters."); return; }
