@@ -20,17 +20,17 @@ public sealed class Runner
     public const string Encrypted = ".lbx";
 
     private readonly Server _s;
-    private readonly RunContext _x;
+    private readonly RunContext _ctx;
     private readonly RunProgress _p;
     private readonly CancellationToken _ct;
     private Ssh? _ssh;
     private string _token = "";
 
-    private Runner(Server s, RunContext x, RunProgress p, CancellationToken ct)
-    { _s = s; _x = x; _p = p; _ct = ct; }
+    private Runner(Server s, RunContext ctx, RunProgress p, CancellationToken ct)
+    { _s = s; _ctx = ctx; _p = p; _ct = ct; }
 
-    public static RunRecord Run(Server s, RunContext x, string trigger, RunProgress p, CancellationToken ct)
-        => new Runner(s, x, p, ct).Go(trigger);
+    public static RunRecord Run(Server s, RunContext ctx, string trigger, RunProgress p, CancellationToken ct)
+        => new Runner(s, ctx, p, ct).Go(trigger);
 
     private RunRecord Go(string trigger)
     {
@@ -40,7 +40,7 @@ public sealed class Runner
         // two runs started in the same second still get separate working folders on the server.
         _token = stamp + "-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(2)).ToLowerInvariant();
 
-        var serverDir = Path.Combine(_x.Root, _s.Slug);
+        var serverDir = Path.Combine(_ctx.Root, _s.Slug);
         // The leading dot and ".partial" keep an unfinished run apart from finished folders, which
         // carry the bare stamp.
         var partial = Path.Combine(serverDir, "." + stamp + ".partial");
@@ -55,7 +55,7 @@ public sealed class Runner
         };
         // The run is recorded before anything can fail, so even a run that throws at once has a
         // row that EndRun later completes.
-        _x.Db.StartRun(rec);
+        _ctx.Db.StartRun(rec);
 
         var results = new List<ItemResult>();
         _p.ServerId = _s.Id; _p.Count = items.Count; _p.Index = 0;
@@ -67,12 +67,12 @@ public sealed class Runner
             if (items.Count == 0) throw new InvalidOperationException("Nothing is chosen to back up on this server.");
             Directory.CreateDirectory(partial);
             Directory.CreateDirectory(incoming);
-            var keyringFile = Path.Combine(_x.Root, KeyringName);
+            var keyringFile = Path.Combine(_ctx.Root, KeyringName);
             // The keyring is written again when the file is missing or does not mention the
             // current keyring's id, so the root always holds the keyring that the encrypted files
             // need.
-            if (!File.Exists(keyringFile) || !File.ReadAllText(keyringFile).Contains(_x.Keyring.Id, StringComparison.Ordinal))
-                File.WriteAllText(keyringFile, _x.Keyring.ToJson());
+            if (!File.Exists(keyringFile) || !File.ReadAllText(keyringFile).Contains(_ctx.Keyring.Id, StringComparison.Ordinal))
+                File.WriteAllText(keyringFile, _ctx.Keyring.ToJson());
 
             Phase("Connecting");
             Connect();
@@ -168,9 +168,9 @@ public sealed class Runner
         {
             var manifest = new Manifest
             {
-                App = "Lifeboat " + _x.AppVersion, Server = _s.Name, Host = _s.Host, Stamp = stamp,
+                App = "Lifeboat " + _ctx.AppVersion, Server = _s.Name, Host = _s.Host, Stamp = stamp,
                 Started = started, Ended = DateTimeOffset.Now, Result = rec.Result,
-                KeyringId = _x.Keyring.Id, Items = results
+                KeyringId = _ctx.Keyring.Id, Items = results
             };
             try
             {
@@ -195,12 +195,12 @@ public sealed class Runner
             rec.Folder = "";
         }
 
-        _x.Db.EndRun(rec, results);
+        _ctx.Db.EndRun(rec, results);
         Phase("");
         _p.ServerId = "";
         // Only failed and partial runs notify; warnings and cancels do not.
         if (rec.Result is "failed" or "partial")
-            _x.Notify?.Invoke(new Note("failed", rec.Result == "failed" ? "Backup of " + _s.Name + " failed" : "Backup of " + _s.Name + " is incomplete", rec.Message, _s.Id));
+            _ctx.Notify?.Invoke(new Note("failed", rec.Result == "failed" ? "Backup of " + _s.Name + " failed" : "Backup of " + _s.Name + " is incomplete", rec.Message, _s.Id));
         return rec;
     }
 
@@ -273,7 +273,7 @@ public sealed class Runner
             var sha = parts[3].ToLowerInvariant();
             r.Original = original; r.Size = size; r.Sha256 = sha;
 
-            var free = Disk.Free(_x.Root);
+            var free = Disk.Free(_ctx.Root);
             // Worked number: a 10 GB item needs 20 GB plus 256 MB. A free value of -1 means
             // unknown, and the check is skipped.
             var needed = size * 2 + 256L * 1048576;   // the encrypted copy is about the same size, plus room to work
@@ -291,9 +291,9 @@ public sealed class Runner
                 // rather than resuming a bad copy.
                 Download(original, downloaded, size, item.Label);
                 Phase("Checking", item.Label);
-                if (_x.TestCorruptOnce)            // a test, between the two steps: stands in for damage on the way across
+                if (_ctx.TestCorruptOnce)            // a test, between the two steps: stands in for damage on the way across
                 {
-                    _x.TestCorruptOnce = false;
+                    _ctx.TestCorruptOnce = false;
                     using var f = new FileStream(downloaded, FileMode.Open, FileAccess.ReadWrite);
                     f.Position = f.Length / 2;
                     var b = f.ReadByte(); f.Position--;
@@ -323,7 +323,7 @@ public sealed class Runner
             using (var dst = new FileStream(staging, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024))
             using (var hs = new HashingStream(dst))
             {
-                Vault.Encrypt(inp, hs, _x.Keyring, done => Interlocked.Exchange(ref _p.Done, done), _ct);
+                Vault.Encrypt(inp, hs, _ctx.Keyring, done => Interlocked.Exchange(ref _p.Done, done), _ct);
                 // Flush(true) pushes the data to disk before the rename makes the file count as
                 // stored.
                 hs.Flush(); dst.Flush(true);
@@ -366,7 +366,7 @@ public sealed class Runner
         Phase("Downloading", label);
         Interlocked.Exchange(ref _p.Total, size);
         Exception? last = null;
-        for (var attempt = 1; attempt <= _x.Attempts; attempt++)
+        for (var attempt = 1; attempt <= _ctx.Attempts; attempt++)
         {
             _ct.ThrowIfCancellationRequested();
             // The file already on disk is the resume point; one longer than the server's size
@@ -384,7 +384,7 @@ public sealed class Runner
                 // so Done counts the whole file.
                 var res = conn.Run(conn.AgentCommand("fetch", _token, name, have.ToString()), null, sink,
                     n => { Interlocked.Exchange(ref _p.Done, start + n);
-                        if (_x.TestCutAfter > 0 && start + n > _x.TestCutAfter) { _x.TestCutAfter = 0; Task.Run(conn.Dispose); } }, _ct, 0);
+                        if (_ctx.TestCutAfter > 0 && start + n > _ctx.TestCutAfter) { _ctx.TestCutAfter = 0; Task.Run(conn.Dispose); } }, _ct, 0);
                 sink.Flush(true);
                 if (!res.Ok) throw new IOException("The server could not send the file: " + res.Why);
                 if (sink.Length == size) return;
@@ -398,9 +398,9 @@ public sealed class Runner
             _ssh = null;
             // The wait grows 2 s, 4 s, 6 s… and stops growing at 30 s; there is no wait after the
             // last try.
-            if (attempt < _x.Attempts) Thread.Sleep(Math.Min(30_000, 2000 * attempt));
+            if (attempt < _ctx.Attempts) Thread.Sleep(Math.Min(30_000, 2000 * attempt));
         }
-        throw new IOException($"The download kept breaking off ({_x.Attempts} tries): {last?.Message}");
+        throw new IOException($"The download kept breaking off ({_ctx.Attempts} tries): {last?.Message}");
     }
 
     private static ItemResult Fail(ItemResult r, string why, long t0)
