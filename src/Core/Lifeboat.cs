@@ -59,8 +59,8 @@ public sealed class Ssh : IDisposable
                 // An empty passphrase selects the constructor without one.
                 keyFile = pass == "" ? new PrivateKeyFile(ms) : new PrivateKeyFile(ms, pass);
             }
-            catch (Exception ex) when (ex is Renci.SshNet.Common.SshPassPhraseNullOrEmptyException
-                                     or Renci.SshNet.Common.SshException
+            catch (Exception ex) when (ex is SshPassPhraseNullOrEmptyException
+                                     or SshException
                                      or InvalidOperationException or ArgumentException)
             {
                 // The hint depends on whether a passphrase was stored.
@@ -230,7 +230,7 @@ public sealed class Ssh : IDisposable
         // Output and error are read by separate threads: stderr typically stays empty, so sharing
         // one handler could stall on a full pipe. EOF on stdout means the command produced its
         // output; exit status arrives with the channel close.
-        var actualTask = System.Threading.Tasks.Task.Run(() =>
+        var errorTask = Task.Run(() =>
         {
             using var r = new StreamReader(cmd.ExtendedOutputStream, Encoding.UTF8);
             var all = r.ReadToEnd();
@@ -248,12 +248,12 @@ public sealed class Ssh : IDisposable
         // read with a deadline and check liveness, or this could hang forever. While a stream is
         // being copied the deadline is generous, as the work behind the pipe is not always visible
         // on stdout.
-        TimeSpan StallLimit = sink != null ? Ssh.StallLimit : Timeout.InfiniteTimeSpan;
+        var stall = sink != null ? StallLimit : Timeout.InfiniteTimeSpan;
         if (sink != null)
         {
             while (true)
             {
-                int n = Read(@out, buffer, StallLimit, ct);
+                int n = Read(@out, buffer, stall, ct);
                 if (n <= 0) break;
                 sink.Write(buffer, 0, n);
                 copied += n;
@@ -265,7 +265,7 @@ public sealed class Ssh : IDisposable
             using var m = new MemoryStream();
             while (true)
             {
-                int n = Read(@out, buffer, StallLimit, ct);
+                int n = Read(@out, buffer, stall, ct);
                 if (n <= 0) break;
 
                 // The cap is checked before each write, so the captured text can pass 4,000,000
@@ -304,7 +304,7 @@ public sealed class Ssh : IDisposable
 
         // If the connection was lost after the output, the error text on this side may still be
         // empty: wait for it a moment rather than reporting the loss and hiding the real message.
-        string errText = actualTask.Wait(TimeSpan.FromSeconds(10)) ? actualTask.Result : "";
+        string errText = errorTask.Wait(TimeSpan.FromSeconds(10)) ? errorTask.Result : "";
 
         return new ExecResult
         {
