@@ -119,9 +119,6 @@ public sealed class RunRecord
     public string Stamp { get; set; } = "";
 
     /// <summary>"by hand", "scheduled", "retry", "catch-up".</summary>
-    public string Result2Placeholder => "";
-
-    /// <summary>"by hand", "scheduled", "retry", "catch-up".</summary>
     public string Trigger { get; set; } = "";
 
     /// <summary>"running" while in progress, then the outcome, such as "ok", "warning" or "partial".</summary>
