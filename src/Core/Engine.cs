@@ -116,7 +116,7 @@ public sealed class Engine : IDisposable
         try
         {
             Directory.CreateDirectory(root);
-            File.WriteAllText(Path.Combine(root, "lifeboat-keyring.json"), Keyring.ToJson());
+            File.WriteAllText(Path.Combine(root, Runner.KeyringName), Keyring.ToJson());
         }
         catch (Exception ex)
         {
@@ -444,7 +444,7 @@ public sealed class Engine : IDisposable
                 // every pass.
                 if (Directory.Exists(folder))
                 {
-                    if (!File.Exists(Path.Combine(folder, "manifest.json")))
+                    if (!File.Exists(Path.Combine(folder, Runner.ManifestName)))
                     {
                         Log.Write("Retention: " + folder + " has no manifest; left alone.");
                         continue;

@@ -32,7 +32,7 @@ public static class Restore
                     // Folders starting with a dot are skipped, so hidden ones are never read as
                     // runs.
                     if (Path.GetFileName(dir).StartsWith('.')) continue;
-                    var manifest = Path.Combine(dir, "manifest.json");
+                    var manifest = Path.Combine(dir, Runner.ManifestName);
                     try
                     {
                         if (!File.Exists(manifest)) continue;
@@ -69,7 +69,7 @@ public static class Restore
         {
             // The saved keyring copy is looked for in the root folder, not the run folder, and
             // must match the run's keyring Id too.
-            var path = Path.Combine(r.Root, "lifeboat-keyring.json");
+            var path = Path.Combine(r.Root, Runner.KeyringName);
             if (File.Exists(path))
             {
                 var k = Keyring.FromJson(File.ReadAllText(path));

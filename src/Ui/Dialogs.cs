@@ -210,7 +210,7 @@ public sealed class SetupWindow : Dlg
         var unread = "";
         try
         {
-            var path = Path.Combine(_folder.Text.Trim(), "lifeboat-keyring.json");
+            var path = Path.Combine(_folder.Text.Trim(), Runner.KeyringName);
             if (File.Exists(path)) _existing = Keyring.FromJson(File.ReadAllText(path));
         }
         catch (Exception ex) { unread = "This folder holds a Lifeboat keyring file that cannot be read (" + ex.Message + "). Choose another folder."; }

@@ -164,7 +164,7 @@ public sealed class SettingsPage : PageBase
         var folder = Form.AskFolder("Where should Lifeboat keep new backups?", App.Engine.Settings.BackupRoot);
         if (folder == null)
             return;
-        var there = Path.Combine(folder, "lifeboat-keyring.json");
+        var there = Path.Combine(folder, Runner.KeyringName);
         // A folder whose keyring file does not mention the current keyring id is refused, so
         // backups under two keyrings never share a folder. The check only runs when a keyring
         // exists and the file is present.
