@@ -349,8 +349,8 @@ public sealed class Engine : IDisposable
     {
         var st = Status(s);
         if (!st.Overdue || st.Running || st.Queued) return;
-        // One overdue warning per server per 12 hours (43,200,000 ms).
-        if (!Once("overdue " + s.Id, 12 * 3600000)) return;
+        // One overdue warning per server per 12 hours.
+        if (!Once("overdue " + s.Id, 12 * Fmt.Hour)) return;
         var body = st.LastGood == null
             ? s.Name + " has no good backup yet."
             : $"The last good backup of {s.Name} was {Fmt.Ago(st.LastGood.Started)}.";
@@ -375,7 +375,7 @@ public sealed class Engine : IDisposable
     private void CheckDisk()
     {
         var msg = DiskWarning();
-        if (msg == "" || !Once("disk", 24 * 3600000)) return;
+        if (msg == "" || !Once("disk", Fmt.Day)) return;
         Notify?.Invoke(new Note("disk", "Backup drive is running low", msg, ""));
         if (Settings.Email.OnDisk) Email("Backup drive is running low", msg);
     }
@@ -405,7 +405,7 @@ public sealed class Engine : IDisposable
         var last = Db.LastGood(s.Id);
         var recent = Db.LastRun(s.Id);
         var overdue = s.Enabled && s.Items.Any(i => i.Enabled)
-                      && (last == null ? recent is { Result: not "running" } : Clock.Now - last.Started > Settings.OverdueHours * 3600000L);
+                      && (last == null ? recent is { Result: not "running" } : Clock.Now - last.Started > Settings.OverdueHours * Fmt.Hour);
         return new ServerStatus(last, recent, overdue, Planner.NextSlot(s.Schedule, Clock.LocalNow), CurrentServer == s.Id, IsQueued(s.Id));
     }
 

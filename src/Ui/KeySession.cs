@@ -18,15 +18,15 @@ public static class KeySession
     public static byte[]? Get(Window? owner, Keyring k)
     {
         // A cached key is reused only for the same keyring id and before its deadline. Each reuse
-        // pushes the deadline 10 minutes (600,000 ms) past now.
+        // pushes the deadline 10 minutes past now.
         if (_key != null && _id == k.Id && Environment.TickCount64 < _until)
-        { _until = Environment.TickCount64 + 10 * 60 * 1000; return _key; }
+        { _until = Environment.TickCount64 + 10 * Fmt.Min; return _key; }
         // Any other key, or an expired one, is wiped before asking again, so at most one unlocked
         // key is kept.
         Forget();
         var p = UnlockWindow.Ask(owner, k, "Enter the passphrase for keyring " + k.Id[..8] + " to open the backups. Lifeboat keeps it open for 10 minutes, in memory only.");
         if (p == null) return null;
-        _key = p; _id = k.Id; _until = Environment.TickCount64 + 10 * 60 * 1000;
+        _key = p; _id = k.Id; _until = Environment.TickCount64 + 10 * Fmt.Min;
         return p;
     }
 
