@@ -23,9 +23,9 @@ public static class Fmt
         var d = Clock.Now - ms;
         // This also catches a stamp in the future, where d is negative.
         if (d < Min) return "just now";
-        if (d < Hour) return Count((int)(d / Min), "minute") + " ago";
-        if (d < Day) return Count((int)(d / Hour), "hour") + " ago";
-        return Count((int)(d / Day), "day") + " ago";
+        if (d < Hour) return Count(d / Min, "minute") + " ago";
+        if (d < Day) return Count(d / Hour, "hour") + " ago";
+        return Count(d / Day, "day") + " ago";
     }
 
     // Full readings, for the places the sentence grammar is the wrong shape —
