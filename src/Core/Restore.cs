@@ -25,9 +25,9 @@ public static class Restore
         foreach (var root in roots.Where(r => r != "").Distinct(StringComparer.OrdinalIgnoreCase))
         {
             if (!Directory.Exists(root)) continue;
-            // Runs sit two levels down, a year folder and then one folder per run.
-            foreach (var yearDir in SafeDirs(root))
-                foreach (var dir in SafeDirs(yearDir))
+            // Runs sit two levels down, a server folder and then one folder per run.
+            foreach (var serverDir in SafeDirs(root))
+                foreach (var dir in SafeDirs(serverDir))
                 {
                     // Folders starting with a dot are skipped, so hidden ones are never read as
                     // runs.
@@ -45,10 +45,8 @@ public static class Restore
                     catch (Exception ex) { Log.Write($"Restore scan {manifest}: {ex.Message}"); }
                 }
         }
-        var list = new List<RunOnDisk>();
         // newest first
-        list.AddRange(found.OrderByDescending(r => r.When));
-        return list;
+        return found.OrderByDescending(r => r.When).ToList();
     }
 
     /// <summary>
