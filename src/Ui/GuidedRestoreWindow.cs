@@ -110,7 +110,7 @@ public sealed class GuidedRestoreWindow : Dlg
         // Restore is enabled only when no reason is pending and the typed text, trimmed, equals
         // Expected exactly, case included.
         _go.IsEnabled = bad == null && _typed.Text.Trim() == Expected;
-        ((ContentControl)_go).Content = _replace.IsChecked == true ? "Replace " + t.Name : "Restore";
+        _go.Content = _replace.IsChecked == true ? "Replace " + t.Name : "Restore";
     }
 
     private async void Go()
@@ -160,7 +160,7 @@ public sealed class GuidedRestoreWindow : Dlg
             try { Directory.Delete(temp, true); } catch { }
             // _busy is never reset and the first button, Cancel, is relabelled "Close", so the
             // window allows only one restore attempt.
-            Body.IsEnabled = true; ((ContentControl)(Button)Buttons.Children[0]).Content = "Close";
+            Body.IsEnabled = true; ((Button)Buttons.Children[0]).Content = "Close";
         }
     }
 }
