@@ -170,12 +170,12 @@ public sealed class SetupWindow : Dlg
         // Picking a folder checks it for an existing keyring at once; typing a path is checked on
         // LostFocus instead.
         var choose = Kit.Ghost("Choose…", () => { if (Form.AskFolder("Where should Lifeboat keep the backups?", _folder.Text) is { } p) { _folder.Text = p; LookForKeyring(); } });
-        var weave = new DockPanel(); DockPanel.SetDock(choose, Dock.Right); choose.Margin = new Thickness(8, 5, 0, 0);
-        weave.Children.Add(choose); weave.Children.Add(_folder);
+        var folderRow = new DockPanel(); DockPanel.SetDock(choose, Dock.Right); choose.Margin = new Thickness(8, 5, 0, 0);
+        folderRow.Children.Add(choose); folderRow.Children.Add(_folder);
         _folder.LostFocus += (_, _) => LookForKeyring();
 
         _newPanel = Kit.Stack(12,
-            Field("Passphrase", _pass, $"At least {10} characters. A few unrelated words are easy to remember and hard to guess."),
+            Field("Passphrase", _pass, "At least 10 characters. A few unrelated words are easy to remember and hard to guess."),
             Field("Passphrase again", _pass2));
         _savePanel = Kit.Stack(10,
             Kit.T("Your recovery file", 15, bold: true),
@@ -191,7 +191,7 @@ public sealed class SetupWindow : Dlg
 
         Add(
             Kit.T("Lifeboat pulls backups of your servers to this PC and encrypts every one of them before keeping it.", 13.5, wrap: true),
-            Field("Backup folder", weave, "A folder on this PC or on a drive that is always connected. Each server gets its own folder inside it."),
+            Field("Backup folder", folderRow, "A folder on this PC or on a drive that is always connected. Each server gets its own folder inside it."),
             _found,
             Kit.T("Encryption", 15, bold: true),
             Kit.T("Backups are encrypted with AES-256-GCM. Lifeboat can make them without your passphrase (it only needs the public half of the key), but opening one needs the passphrase or the recovery file. Lose both and nobody, including Ralsatia, can open your backups.", 12.5, Kit.Dim, wrap: true),
@@ -255,7 +255,7 @@ public sealed class SetupWindow : Dlg
         if (File.Exists(Path.Combine(root, Runner.KeyringName))) { Say("The keyring file in that folder cannot be read. Choose another folder."); return; }
 
         // The same minimum of 10 is written into the passphrase hint; change both together.
-        if (_pass.Password.Length < 10) { Say($"The passphrase must be at least {10} characters."); return; }
+        if (_pass.Password.Length < 10) { Say("The passphrase must be at least 10 characters."); return; }
         if (_pass.Password != _pass2.Password) { Say("The two passphrases are not the same."); return; }
 
         Say("Making the key…", Kit.Dim);
