@@ -306,7 +306,7 @@ public sealed class ServerWindow : Dlg
             var lines = r.Out.Split('\n').Select(l => l.Trim()).ToList();
             var tools = lines.Where(l => l.StartsWith("tool ", StringComparison.Ordinal)).Select(l => l.Split(' ')[1]).ToList();
             var freeLine = lines.FirstOrDefault(l => l.StartsWith("free ", StringComparison.Ordinal));
-            // "free " is five characters, so the rest is the number. The money figure is
+            // "free " is five characters, so the rest is the number. The figure is
             // multiplied by 1024 before display, so it is read as kilobytes. When the line is
             // missing or not a number, -1 leaves the free-space part out of the message.
             var free = (freeLine != null && long.TryParse(freeLine[5..], out var f2)) ? f2 : -1;
