@@ -141,9 +141,8 @@ public sealed class GuidedRestoreWindow : Dlg
             _progress.Text = "Decrypting and checking…";
             var (file, _) = await Task.Run(() => Restore.Decrypt(_r, _i, k, priv, temp));
 
-            // creds is taken as non-null here. If the server has no item with this ItemId,
-            // Restore.Guided receives null.
-            var res = await Task.Run(() => Restore.Guided(server, creds!, _i, file, target,
+            // If the server has no item with this ItemId, Restore.Guided receives null.
+            var res = await Task.Run(() => Restore.Guided(server, creds, _i, file, target,
                 say => Dispatcher.BeginInvoke(() => _progress.Text = say),
                 sent => Dispatcher.BeginInvoke(() => _progress.Text = "Sending… " + Fmt.Size(sent) + " of " + Fmt.Size(_i.Size))));
             // Only the first line of the output that starts with "OK " is shown, with that prefix
